@@ -182,11 +182,11 @@ namespace UnityEngine
         {
             for (float t = 0f; t < seconds - 1e-4f; t += deltaTime) Step(deltaTime);
         }
-        /// <summary>Destroys every object, as a new scene load would.</summary>
+        /// <summary>Destroys every object but the built-in shaders, as a new scene load would.</summary>
         public static void Reset()
         {
             foreach (var go in Object.live.OfType<GameObject>().Where(g => !g.transform.parent).ToArray()) Object.Destroy(go);
-            foreach (var o in Object.live.ToArray()) Object.Destroy(o);
+            foreach (var o in Object.live.Where(o => !(o is Shader)).ToArray()) Object.Destroy(o);
         }
     }
 
