@@ -149,8 +149,9 @@ namespace EvdaVan
         }
 
         /// <summary>
-        /// Ground-fitted meshes are cached per part name and ground shift rounded to four decimals.
-        /// Rigs with the same shift share one mesh, owned by this asset and not by the rig.
+        /// Ground-fitted meshes are cached per part name and index, ground shift and floor height,
+        /// rounded to four decimals. Rigs with the same shift and floor height share one mesh,
+        /// owned by this asset and not by the rig.
         /// </summary>
         internal ElephantRig Create(Transform parent, float groundShift, float floorY)
         {
@@ -163,7 +164,8 @@ namespace EvdaVan
                 var go = new GameObject(part.Name);
                 go.transform.SetParent(root.transform, false);
                 go.transform.localPosition = part.Pivot;
-                string key = part.Name + "|" + groundShift.ToString("F4",
+                string key = part.Name + "|" + Parts.IndexOf(part) + "|" + groundShift.ToString("F4",
+                    System.Globalization.CultureInfo.InvariantCulture) + "|" + floorY.ToString("F4",
                     System.Globalization.CultureInfo.InvariantCulture);
                 Mesh mesh;
                 if (!groundedMeshes.TryGetValue(key, out mesh))
@@ -261,7 +263,10 @@ namespace EvdaVan
             // dimensions.
             t = new Texture2D(2, 2, TextureFormat.RGBA32, true, linear) {name = name};
             if (!ImageConversion.LoadImage(t, System.IO.File.ReadAllBytes(System.IO.Path.Combine(directory, name))))
+            {
+                Object.Destroy(t);
                 throw new System.IO.InvalidDataException("Invalid texture " + name);
+            }
             t.wrapMode = TextureWrapMode.Repeat; t.filterMode = FilterMode.Bilinear;
             textures[key] = t; return t;
         }

@@ -3,7 +3,7 @@
  * builds renderable copies of the model under a given parent. The ElephantAsset constructor parses
  * the whole file once, checking every count, index and coordinate and throwing on bad data. Create
  * can then be called many times to spawn ElephantRig hierarchies, reusing ground-fitted meshes
- * cached per part and shift. The asset owns the source meshes, materials, textures and fitted
+ * cached per part, shift and floor height. The asset owns the source meshes, materials, textures and fitted
  * meshes and frees them in Dispose. Each rig destroys only the material and mesh lists it holds
  * itself.
  */
@@ -35,8 +35,8 @@ namespace EvdaVan
         /// </summary>
         readonly Dictionary<string,Texture2D> textures = new Dictionary<string,Texture2D>();
         /// <summary>
-        /// Cache of ground-fitted mesh copies keyed by part name and shift, filled by Create and
-        /// freed by Dispose.
+        /// Cache of ground-fitted mesh copies keyed by part name and index, shift and floor height,
+        /// filled by Create and freed by Dispose.
         /// </summary>
         readonly Dictionary<string,Mesh> groundedMeshes = new Dictionary<string,Mesh>();
 
@@ -185,9 +185,9 @@ namespace EvdaVan
                 GameObject go = new GameObject(part.Name);
                 go.transform.SetParent(root.transform,false);
                 go.transform.localPosition = part.Pivot;
-                // Two calls whose shifts format to the same four decimals, e.g. 0.1 and 0.10001
-                // both giving "0.1000", share one fitted mesh.
-                string key = part.Name + "|" + groundShift.ToString("F4",CultureInfo.InvariantCulture);
+                // Two calls whose shifts and floor heights format to the same four decimals, e.g.
+                // 0.1 and 0.10001 both giving "0.1000", share one fitted mesh.
+                string key = part.Name + "|" + Parts.IndexOf(part) + "|" + groundShift.ToString("F4",CultureInfo.InvariantCulture) + "|" + floorY.ToString("F4",CultureInfo.InvariantCulture);
                 Mesh mesh;
                 if (!groundedMeshes.TryGetValue(key,out mesh))
                 {
@@ -293,7 +293,7 @@ namespace EvdaVan
             if (textures.TryGetValue(key,out texture)) return texture;
             texture = new Texture2D(2,2,TextureFormat.RGBA32,true,linear);
             texture.name = name;
-            if (!texture.LoadImage(File.ReadAllBytes(Path.Combine(directory,name)))) throw new InvalidDataException("Invalid texture " + name);
+            if (!texture.LoadImage(File.ReadAllBytes(Path.Combine(directory,name)))) { UnityEngine.Object.Destroy(texture); throw new InvalidDataException("Invalid texture " + name); }
             texture.wrapMode = TextureWrapMode.Repeat;
             texture.filterMode = FilterMode.Bilinear;
             textures[key] = texture;
