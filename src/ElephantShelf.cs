@@ -32,7 +32,7 @@ static class ElephantShelfSlots
 
     static void PrepareSlots(ItemManager manager)
     {
-        int moved = 0, trucks = 0;
+        int moved = 0, truckSlots = 0;
         foreach (ItemVolume volume in manager.itemVolumes) {
             // Volumes under an ItemAttributes belong to an item rather than a truck slot, so they
             // are skipped.
@@ -47,10 +47,9 @@ static class ElephantShelfSlots
             // slots.
             if (!shelf || (!slot.IsChildOf(shelf) && (!items || !slot.IsChildOf(items))))
                 continue;
-            trucks++;
+            truckSlots++;
             // Fit returns at once when the shelf already has an ElephantShelf, so a truck is
-            // fitted once even though this runs per slot; trucks therefore counts slots, not
-            // distinct trucks.
+            // fitted once even though this runs per slot.
             ElephantShelf.Fit(truck, ElephantTruckPlugin.Instance.Landmarks);
             ElephantShelf fitted = shelf.GetComponent<ElephantShelf>();
             if (fitted && fitted.MoveSlot(slot))
@@ -58,8 +57,8 @@ static class ElephantShelfSlots
         }
         // Slots were moved by setting transforms directly, so this pushes the new poses to physics
         // straight away.
-        if (trucks > 0) Physics.SyncTransforms();
-        Debug.Log("[Elephant Truck] Early shelf fit: " + moved + " moved, " + trucks +
+        if (truckSlots > 0) Physics.SyncTransforms();
+        Debug.Log("[Elephant Truck] Early shelf fit: " + moved + " moved, " + truckSlots +
                   " truck slots, " + manager.itemVolumes.Count + " total volumes.");
     }
 }

@@ -174,7 +174,7 @@ public sealed class ElephantTruckInstance : MonoBehaviour
         if (!control) throw new InvalidOperationException("Native Taxman grab control is missing");
         // The grab box's world centre is the pivot. Each moved part is scaled about it by
         // ExtractScale and turned, so screen, holder and back collider keep their arrangement.
-        Vector3 localPivot = grab.TransformPoint(control.center);
+        Vector3 pivot = grab.TransformPoint(control.center);
         // The pivot lands on this cabin point, raised along the rig's up axis by
         // ExtractControlRaise.
         Vector3 target = CabinPoint(0f, 5.91f, -12.61f) + Rig.transform.up * ExtractControlRaise;
@@ -191,7 +191,7 @@ public sealed class ElephantTruckInstance : MonoBehaviour
                 SaveDevice(child);
                 // A part 0.5 from the pivot ends 0.59 from the target, because the offset is
                 // scaled by 1.18 before rotating.
-                child.position = target + rotate * ((child.position - localPivot) * ExtractScale);
+                child.position = target + rotate * ((child.position - pivot) * ExtractScale);
                 child.rotation = rotate * child.rotation;
                 child.localScale *= ExtractScale;
                 if (child.name.StartsWith("Truck Screen Holder", StringComparison.Ordinal))
@@ -313,19 +313,19 @@ public sealed class ElephantTruckInstance : MonoBehaviour
     /// </summary>
     void Hardware(string label, PrimitiveType shape, Vector3 center, Vector3 size, Quaternion rotation, bool olive)
     {
-        var source = olive ? enamel : steel;
-        if (!source)
+        var finish = olive ? enamel : steel;
+        if (!finish)
         {
-            source = new Material(Shader.Find("Standard"))
+            finish = new Material(Shader.Find("Standard"))
             {
                 color = olive ? new Color(.23f, .28f, .17f) : new Color(.09f, .115f, .13f)
             };
-            source.SetFloat("_Metallic", .42f);
-            source.SetFloat("_Glossiness", .31f);
-            Rig.OwnedMaterials.Add(source);
-            if (olive) enamel = source; else steel = source;
+            finish.SetFloat("_Metallic", .42f);
+            finish.SetFloat("_Glossiness", .31f);
+            Rig.OwnedMaterials.Add(finish);
+            if (olive) enamel = finish; else steel = finish;
         }
-        Hardware(label, shape, center, size, rotation, source);
+        Hardware(label, shape, center, size, rotation, finish);
     }
 
     /// <summary>
@@ -540,20 +540,20 @@ public sealed class ElephantTruckInstance : MonoBehaviour
         // UniformScale of 1.5.
         UniformScale = 4.5f / landmarks.rearOpeningWidth;
         Quaternion yaw = Quaternion.Euler(0f, -90f, 0f);
-        float floorWorldY = .7009166f;
+        float floorY = .7009166f;
         float desiredRearX = -1.8575045f;
-        localDock = new Vector3(-10.15f, floorWorldY, 0f);
+        localDock = new Vector3(-10.15f, floorY, 0f);
 
         if (!isMenu)
         {
             var door = GetComponentInChildren<TruckDoor>(true);
             DoorSource = door ? door.transform : null;
             localDock = ReadDock(transform, DoorSource);
-            floorWorldY = localDock.y;
+            floorY = localDock.y;
         }
         // For example, floor 0.7009166, rearThresholdY 0.2 and scale 1.5 give rearY ≈ 0.4009 and
         // offsetX ≈ (−1.8575045−0.4009)/1.5 ≈ −1.5056.
-        float rearY = floorWorldY - landmarks.rearThresholdY * UniformScale;
+        float rearY = floorY - landmarks.rearThresholdY * UniformScale;
         float offsetX = (desiredRearX - rearY) / UniformScale;
 
         mount = isMenu ? FindNamed(transform, "[BASE]") : transform;
