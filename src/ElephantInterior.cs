@@ -89,13 +89,13 @@ namespace EvdaVan
                 Collider floor = FindOriginalFloor(mesh);
                 MaterialSurface floorSurface = floor ? floor.GetComponent<MaterialSurface>() : null;
                 int layer = floor ? floor.gameObject.layer : truckRoot.gameObject.layer;
-                var added = false;
+                var floorAdded = false;
                 foreach (var filter in rig.GetComponentsInChildren<MeshFilter>(true))
                 {
                     if (!IncludePart(filter, rig)) continue;
-                    Mesh sourceMesh = BuildCollisionMesh(filter, rig);
-                    if (!sourceMesh) continue;
-                    state.createdMeshes.Add(sourceMesh);
+                    Mesh collisionMesh = BuildCollisionMesh(filter, rig);
+                    if (!collisionMesh) continue;
+                    state.createdMeshes.Add(collisionMesh);
                     var collisionObject = new GameObject("Elephant collision - " + filter.name);
                     state.createdObjects.Add(collisionObject);
                     collisionObject.layer = layer;
@@ -110,17 +110,17 @@ namespace EvdaVan
                     collider.isTrigger = false;
                     collider.cookingOptions = MeshColliderCookingOptions.CookForFasterSimulation | MeshColliderCookingOptions.UseFastMidphase | MeshColliderCookingOptions.WeldColocatedVertices;
                     if (floor) collider.sharedMaterial = floor.sharedMaterial;
-                    collider.sharedMesh = sourceMesh;
+                    collider.sharedMesh = collisionMesh;
                     if (floorSurface) collisionObject.AddComponent<MaterialSurface>().Type = floorSurface.Type;
                     state.NewColliders.Add(collider);
                     state.PhysicalColliderCount++;
                     // A mesh with 3600 kept indices adds 1200 triangles.
-                    state.CollisionTriangleCount += sourceMesh.triangles.Length / 3;
+                    state.CollisionTriangleCount += collisionMesh.triangles.Length / 3;
                     if (filter.name.IndexOf("beh_floor_metal", StringComparison.OrdinalIgnoreCase) >= 0 ||
                         filter.name.IndexOf("Dock threshold floor bridge", StringComparison.OrdinalIgnoreCase) >= 0)
-                        added = true;
+                        floorAdded = true;
                 }
-                if (!added || state.PhysicalColliderCount == 0) throw new InvalidOperationException("Elephant floor collision could not be constructed");
+                if (!floorAdded || state.PhysicalColliderCount == 0) throw new InvalidOperationException("Elephant floor collision could not be constructed");
                 // The volume is expanded before the old colliders are turned off, so a missing
                 // RoomVolume throws while nothing has been disabled yet.
                 ExpandTruckVolume(truckRoot, rig, state);
@@ -174,7 +174,7 @@ namespace EvdaVan
             Mesh source = filter.sharedMesh;
             var vertices = source.vertices;
             int[] triangles = source.triangles;
-            var kept = new System.Collections.Generic.List<int>(triangles.Length);
+            var kept = new List<int>(triangles.Length);
             bool green = filter.name.StartsWith("Green elephant", StringComparison.Ordinal);
             // Maps the filter's local points into the rig's local space, where the IsCrane box is
             // defined.
