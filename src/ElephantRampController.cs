@@ -408,8 +408,7 @@ namespace EvdaVan
             ApplyState(OpenFraction, destination, Clock);
             if (PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient)
             {
-                Room room = PhotonNetwork.CurrentRoom;
-                room.SetCustomProperties(new Hashtable { { stateKey, new object[] { from, target, started } } });
+                PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { stateKey, new object[] { from, target, started } } });
             }
         }
 
@@ -448,8 +447,7 @@ namespace EvdaVan
         /// </summary>
         private void Evaluate()
         {
-            float raw = (float)(Clock - started);
-            float time = Mathf.Clamp01(raw / TravelSeconds);
+            float time = Mathf.Clamp01((float)(Clock - started) / TravelSeconds);
             OpenFraction = Mathf.Lerp(from, target, time * time * (3f - 2f * time));
             // A zero-length motion, such as the locked-ramp state, never counts as moving.
             IsMoving = time < 1f && Mathf.Abs(target - from) > 0.0001f;

@@ -26,7 +26,6 @@ public sealed class ElephantTruckPlugin : BaseUnityPlugin
     internal static ElephantTruckPlugin Instance;
     internal ElephantAsset Asset;
     internal ElephantLandmarks Landmarks;
-    public ElephantTruckPlugin() { }
     internal readonly List<ElephantTruckInstance> Instances = new List<ElephantTruckInstance>();
     /// <summary>
     /// Instance IDs of hosts whose fitting threw; TryAttach skips them so a broken host is not
