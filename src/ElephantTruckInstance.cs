@@ -116,8 +116,8 @@ public sealed class ElephantTruckInstance : MonoBehaviour
         SaveDevice(center);
         center.localPosition += Vector3.forward * extra;
         foreach (var rail in sideBars) ExtendChargingSurface(rail, extra);
-        var packageZone = charger.Find("Charge Area");
-        if (packageZone) ExtendChargingSurface(packageZone, extra);
+        var chargeArea = charger.Find("Charge Area");
+        if (chargeArea) ExtendChargingSurface(chargeArea, extra);
     }
 
     /// <summary>
