@@ -3,9 +3,9 @@
  * builds renderable copies of the model under a given parent. The ElephantAsset constructor parses
  * the whole file once, checking every count, index and coordinate and throwing on bad data. Create
  * can then be called many times to spawn ElephantRig hierarchies, reusing ground-fitted meshes
- * cached per part, shift and floor height. The asset owns the source meshes, materials, textures and fitted
- * meshes and frees them in Dispose. Each rig destroys only the material and mesh lists it holds
- * itself.
+ * cached per part, shift and floor height. The asset owns the source meshes, materials, textures
+ * and fitted meshes and frees them in Dispose. Each rig destroys only the material and mesh lists
+ * it holds itself.
  */
 using System;
 using System.Collections.Generic;
